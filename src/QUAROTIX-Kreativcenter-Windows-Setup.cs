@@ -83,7 +83,7 @@ internal static class ReleaseSetup {
         // this call.
         hash.TransformFinalBlock(new byte[0], 0, 0);
         string observed = BitConverter.ToString(hash.Hash).Replace("-", "").ToLowerInvariant();
-        if (observed != "144c102a89b64b30b40af3672f748ea77edcbdccb3d2666960901870f9e39b7f")
+        if (observed != "8926e78f9eddd483be9a1dc67fed3f3e93f8a83187836be285a2021851f45fdb")
           throw new Exception("Das Installationspaket ist beschädigt. Bitte erneut von der QUAROTIX-Webseite herunterladen.");
       }
       ProcessStartInfo start = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
