@@ -68,8 +68,7 @@ internal static class ReleaseSetup {
       Report(25, "Installationspaket auf Unversehrtheit prüfen …");
       using (FileStream payload = File.OpenRead(zip))
       using (SHA256 hash = SHA256.Create()) {
-        const int size = 1048576;
-        byte[] buffer = new byte[size];
+        byte[] buffer = new byte[1048576];
         int read;
         long total = 0;
         // This stage maps to 25–35. For example, with 3 MB read of a 6 MB package: 25 + 10·3/6 =
