@@ -129,14 +129,13 @@ internal static class ReleaseSetup {
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         process.WaitForExit();
-        int result = process.ExitCode;
         if (!managed) {
           Console.Write(Output.ToString());
           Console.Error.Write(Errors.ToString());
         }
         // A non-zero exit code reports stderr text when there is any, and a generic message
         // otherwise.
-        if (result != 0) throw new Exception(Errors.Length > 0 ? Errors.ToString() :
+        if (process.ExitCode != 0) throw new Exception(Errors.Length > 0 ? Errors.ToString() :
           "Die Installation konnte nicht abgeschlossen werden. Bitte prüfe, ob das Kreativcenter geschlossen ist.");
         Report(99, "Temporäre Setup-Dateien aufräumen …");
         return 0;
